@@ -63,10 +63,11 @@ while (true)
     var keys = new List<KeyCode>();
     while (typed.TryDequeue(out var line))
     {
+        int language = Array.IndexOf(languages, line);
         if (Enum.TryParse(line, out KeyCode key))
             keys.Add(key);
-        else if (Array.IndexOf(languages, line) >= 0)
-            LocalizationManager.SetLanguageAndCode(line, codes[Array.IndexOf(languages, line)]);
+        else if (language >= 0)
+            LocalizationManager.SetLanguageAndCode(line, codes[language]);
         else if (line.Length > 0)
             Console.WriteLine("Type a key (F9), a language (" + string.Join(", ", languages) + ") or end the input.");
     }

@@ -78,8 +78,11 @@ namespace I2.Loc
         public static void SetLanguageAndCode(string LanguageName, string LanguageCode)
         {
             foreach (var source in Sources)
-                if (source.GetLanguageIndex(LanguageName) >= 0)
-                    source.LoadLanguage(source.GetLanguageIndex(LanguageName));
+            {
+                int index = source.GetLanguageIndex(LanguageName);
+                if (index >= 0)
+                    source.LoadLanguage(index);
+            }
             CurrentLanguage = LanguageName;
             LocalizeAll(false);
         }
@@ -96,8 +99,9 @@ namespace I2.Loc
             foreach (var source in Sources)
             {
                 var data = source.Find(term);
+                int index = source.GetLanguageIndex(CurrentLanguage);
                 if (data != null)
-                    return source.GetLanguageIndex(CurrentLanguage) >= 0 ? data.Languages[source.GetLanguageIndex(CurrentLanguage)] : null;
+                    return index >= 0 ? data.Languages[index] : null;
             }
             return null;
         }
