@@ -99,9 +99,10 @@ namespace I2.Loc
             foreach (var source in Sources)
             {
                 var data = source.Find(term);
+                if (data == null)
+                    continue;
                 int index = source.GetLanguageIndex(CurrentLanguage);
-                if (data != null)
-                    return index >= 0 ? data.Languages[index] : null;
+                return index >= 0 ? data.Languages[index] : null;
             }
             return null;
         }
